@@ -19,7 +19,7 @@ namespace smssends
         public Form1()
         {
             InitializeComponent();
-            string pName = System.IO.Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
+            string pName = System.IO.Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.ModuleName);
             pName = pName.Substring(0, pName.IndexOf("."));
             string fullstartprogram = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             System.Diagnostics.Process[] procs;
