@@ -264,11 +264,6 @@ namespace stubs
                     w.Write((byte)0x26);
                     w.Write((byte)(kind == 'I' ? 4 : 8));
                 }
-                else if (kind == 'F')
-                {
-                    w.Write((byte)0x6D);
-                    w.Write((byte)8);
-                }
                 else if (kind == 'B')
                 {
                     w.Write((byte)0xA5);
@@ -289,7 +284,7 @@ namespace stubs
                 {
                     object value = row[i];
                     char kind = result.kinds[i];
-                    if (kind == 'I' || kind == 'L' || kind == 'F')
+                    if (kind == 'I' || kind == 'L')
                     {
                         if (value is DBNull)
                         {
@@ -297,7 +292,7 @@ namespace stubs
                         }
                         else
                         {
-                            byte[] data = kind == 'I' ? BitConverter.GetBytes(Convert.ToInt32(value)) : kind == 'L' ? BitConverter.GetBytes(Convert.ToInt64(value)) : BitConverter.GetBytes(Convert.ToDouble(value));
+                            byte[] data = kind == 'I' ? BitConverter.GetBytes(Convert.ToInt32(value)) : BitConverter.GetBytes(Convert.ToInt64(value));
                             w.Write((byte)data.Length);
                             w.Write(data);
                         }
@@ -442,7 +437,6 @@ namespace stubs
             if (type.Contains("bigint")) return 'L';
             if (type.Contains("int")) return rows.Any(row => row[i] is long value && value != (int)value) ? 'L' : 'I';
             if (type.Contains("binary") || type == "blob") return 'B';
-            if (type.Contains("real") || type.Contains("float")) return 'F';
             return 'S';
         }
 
