@@ -231,7 +231,7 @@ namespace smssends
                 }
                 if (servertype == 40)
                 {
-                    System.Net.HttpWebRequest myWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://" + smsurl + "/v1/send?&username=" + smsuser + "&password=" + smspass + "&mobile=" + mobile + "&line=" + smsdomain + "&text=" + sh);
+                    System.Net.HttpWebRequest myWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("https://" + smsurl + "/v1/send?&username=" + Uri.EscapeDataString(smsuser) + "&password=" + Uri.EscapeDataString(smspass) + "&mobile=" + Uri.EscapeDataString(mobile) + "&line=" + Uri.EscapeDataString(smsdomain) + "&text=" + Uri.EscapeDataString(sh));
                     myWebRequest.Method = "get";
                     myWebRequest.KeepAlive = true;
                     myWebRequest.ContentType = "appication/json";
@@ -264,6 +264,7 @@ namespace smssends
                     }
                     else
                     {
+                        webResponse.Close();
                         using (StreamWriter file = new StreamWriter(logfile, true))
                         {
                             writelog(file, "problem Sending to " + mobile);
@@ -272,7 +273,7 @@ namespace smssends
                 }
                 else if (servertype == 38)
                 {
-                    System.Net.HttpWebRequest myWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + smsurl + "/index2.php?goto=webservice/json&method=send&arg1=" + smsuser + "&arg2=" + smspass + "&arg3=" + mobile + "&arg4=" + smsdomain + "&arg5=" + sh);
+                    System.Net.HttpWebRequest myWebRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://" + smsurl + "/index2.php?goto=webservice/json&method=send&arg1=" + Uri.EscapeDataString(smsuser) + "&arg2=" + Uri.EscapeDataString(smspass) + "&arg3=" + Uri.EscapeDataString(mobile) + "&arg4=" + Uri.EscapeDataString(smsdomain) + "&arg5=" + Uri.EscapeDataString(sh));
                     myWebRequest.Method = "get";
                     myWebRequest.KeepAlive = true;
                     myWebRequest.ContentType = "appication/json";
@@ -302,6 +303,7 @@ namespace smssends
                     }
                     else
                     {
+                        webResponse.Close();
                         using (StreamWriter file = new StreamWriter(logfile, true))
                         {
                             writelog(file, "problem Sending to " + mobile);
@@ -505,12 +507,12 @@ namespace smssends
             }
             try
             {
-                using (StreamWriter file = new StreamWriter(@"e:\checkping.txt", true))
+                using (StreamWriter file = new StreamWriter(logfile, true))
                 {
                     writelog(file, "99 ge=" + ge);
                 }
                 DateTime td = DateTime.ParseExact(ge, "dd/MM/yyyy HH:mm", new System.Globalization.CultureInfo("fa-Ir"));
-                using (StreamWriter file = new StreamWriter(@"e:\checkping.txt", true))
+                using (StreamWriter file = new StreamWriter(logfile, true))
                 {
                     writelog(file, "99 td=" + td.ToString());
                 }
@@ -565,7 +567,7 @@ namespace smssends
                 if (short.Parse(day) <= 0)
                 {
                     month = (short.Parse(month) - 1).ToString();
-                    day = (pc.GetDaysInMonth(pc.GetYear(System.DateTime.Now), pc.GetMonth(System.DateTime.Now)) + short.Parse(day)).ToString();
+                    day = (pc.GetDaysInMonth(pc.GetYear(pc.AddMonths(System.DateTime.Now, -1)), pc.GetMonth(pc.AddMonths(System.DateTime.Now, -1))) + short.Parse(day)).ToString();
                 }
                 if (short.Parse(month) < 1)
                 {
@@ -596,7 +598,7 @@ namespace smssends
                     if (short.Parse(day) <= 0)
                     {
                         month = (short.Parse(month) - 1).ToString();
-                        day = (pc.GetDaysInMonth(pc.GetYear(System.DateTime.Now), pc.GetMonth(System.DateTime.Now)) + short.Parse(day)).ToString();
+                        day = (pc.GetDaysInMonth(pc.GetYear(pc.AddMonths(System.DateTime.Now, -1)), pc.GetMonth(pc.AddMonths(System.DateTime.Now, -1))) + short.Parse(day)).ToString();
                     }
                     if (short.Parse(month) < 1)
                     {
@@ -788,7 +790,7 @@ namespace smssends
                 // the certificate and symmetric key are created only if absent, and the symmetric
                 // key is opened before the select, because DecryptByKey yields NULL when its key
                 // isn't open in this session.
-                myCommand.CommandText = "IF NOT EXISTS(SELECT * FROM sys.symmetric_keys WHERE name='jalvalio1_key')CREATE SYMMETRIC KEY jalvalio1_key WITH ALGORITHM=DES ENCRYPTION BY CERTIFICATE jalvalio1";
+                myCommand.CommandText = "IF NOT EXISTS(SELECT * FROM sys.symmetric_keys WHERE name='jalvalio1_key')CREATE SYMMETRIC KEY jalvalio1_key WITH ALGORITHM=AES_256 ENCRYPTION BY CERTIFICATE jalvalio1";
                 myCommand.ExecuteNonQuery();
                 myCommand.CommandText = "OPEN SYMMETRIC KEY jalvalio1_key DECRYPTION BY CERTIFICATE jalvalio1";
                 myCommand.ExecuteNonQuery();

@@ -110,12 +110,13 @@ namespace tests
                 h.startsql(scripts: "stubs/use40.sql");
                 h.startgateway();
                 h.query("update conf set smsurl = @p0", "localhost:" + h.httpsport);
+                h.query("update sms set sh = 'Tom & Jerry #2 + 1' where sqlind = 3");
                 Assert.Equal(1, h.run(h.sqlinstance, Harness.database, "ALL"));
                 Assert.Contains("2 sms sent", h.log());
                 Assert.Equal(new[] { "1|" + today() + "|111111111", "2||", "3|" + today() + "|111111111", "4|1405/09/02|10001" }, rows(h));
                 string outbox = File.ReadAllText(h.outbox);
                 Assert.Contains("09120000001\tسلام، نوبت شما فردا ساعت ۱۰ است", outbox);
-                Assert.Contains("09120000003\tقرار ملاقات شما تایید شد", outbox);
+                Assert.Contains("09120000003\tTom & Jerry #2 + 1\n", outbox);
             }
         }
 
@@ -127,8 +128,10 @@ namespace tests
                 h.startsql();
                 h.startgateway();
                 h.query("update conf set smsurl = @p0", "127.0.0.1:" + h.httpport);
+                h.query("update sms set sh = 'Tom & Jerry #2 + 1' where sqlind = 1");
                 Assert.Equal(1, h.run(h.sqlinstance, Harness.database, "TO1"));
                 Assert.Equal(new[] { "1|" + today() + "|10001", "2||", "3||", "4|1405/09/02|10001" }, rows(h));
+                Assert.Contains("09120000001\tTom & Jerry #2 + 1\n", File.ReadAllText(h.outbox));
             }
         }
 
