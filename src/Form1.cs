@@ -30,7 +30,7 @@ namespace smssends
             {
                 Environment.Exit(10); // already running
             }
-            string cuurr = "";
+            string logfolder = "";
             try
             {
                 // Index 0 is the executable path, so at least three user arguments are needed.
@@ -65,7 +65,7 @@ namespace smssends
                 if (!logfile.Substring(0, 1).Equals("-"))
                 {
                     logfile = logfile.Substring(0, 1) + @":\" + logfile.Substring(3).Replace("#", @"\");
-                    cuurr = logfile;
+                    logfolder = logfile;
                 }
                 else
                 {
@@ -102,7 +102,7 @@ namespace smssends
                     // running until the send loop exits it.
                     return;
                 }
-                dojob(cuurr);
+                dojob(logfolder);
                 // Exit codes are 10 when another instance is running, 1 after a send pass, and 0
                 // on early exit or any error caught here.
                 Environment.Exit(1);
@@ -124,7 +124,7 @@ namespace smssends
         }
         public void dojob(string dir)
         {
-            string poscmd = "";
+            string cmdtext = "";
             string sqlindvalue = "";
             // "ALL" (any case) sends every pending row. "TO<n>" sends pending rows with sqlind up
             // to and including n, in order. Anything else is taken as one exact sqlind.
@@ -137,7 +137,7 @@ namespace smssends
                 // Pending means tarikh3 empty, tarikh2 and sh non-empty, and mobile exactly 11
                 // characters. len() of NULL is NULL, so rows with NULL in any of these columns are
                 // never selected.
-                poscmd = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3)<1 and len(tarikh2)>0 and len(sh)>0 and len(mobile)=11 order by sqlind";
+                cmdtext = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3)<1 and len(tarikh2)>0 and len(sh)>0 and len(mobile)=11 order by sqlind";
             }
             else if (smsfilter.ToUpper().StartsWith("TO"))
             {
@@ -145,7 +145,7 @@ namespace smssends
                 {
                     writelog(file, "Sending until cursor");
                 }
-                poscmd = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3)<1 and len(tarikh2)>0 and len(sh)>0 and len(mobile)=11 and sqlind<=@sqlind order by sqlind";
+                cmdtext = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3)<1 and len(tarikh2)>0 and len(sh)>0 and len(mobile)=11 and sqlind<=@sqlind order by sqlind";
                 sqlindvalue = smsfilter.Substring(2);
             }
             else
@@ -154,7 +154,7 @@ namespace smssends
                 {
                     writelog(file, "Sending selected row");
                 }
-                poscmd = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3) < 1 and len(tarikh2) > 0 and len(sh)>0 and len(mobile)=11 and sqlind=@sqlind";
+                cmdtext = "select sqlind,sh,mobile,tarikh3,peygiri,scode from sms where len(tarikh3) < 1 and len(tarikh2) > 0 and len(sh)>0 and len(mobile)=11 and sqlind=@sqlind";
                 sqlindvalue = smsfilter;
             }
             int ted = 0;
@@ -164,30 +164,30 @@ namespace smssends
                 con.ConnectionString = constr;
                 con.Open();
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("", con);
-                cmd.CommandText = poscmd;
+                cmd.CommandText = cmdtext;
                 // The parameter is passed as a string and SQL Server converts it when comparing
                 // with sqlind, so a non-numeric filter fails there and is only logged. For ALL it
                 // is added but not referenced.
                 cmd.Parameters.AddWithValue("@sqlind", sqlindvalue);
                 // Updates go through dodataaction on their own connections, so this reader can
                 // stay open on con during the loop.
-                SqlDataReader web = cmd.ExecuteReader();
-                if (web.HasRows)
+                SqlDataReader myDataReader = cmd.ExecuteReader();
+                if (myDataReader.HasRows)
                 {
                     // An exception inside the loop stops the remaining rows. Rows already updated
                     // keep their tarikh3 and are skipped on later runs.
-                    while (web.Read())
+                    while (myDataReader.Read())
                     {
                         using (StreamWriter file = new StreamWriter(logfile, true))
                         {
-                            writelog(file, "Sending to " + (string)web["mobile"]);
+                            writelog(file, "Sending to " + (string)myDataReader["mobile"]);
                         }
-                        if (sendsms((string)web["mobile"], (string)web["sh"], (int)web["sqlind"]) == true)
+                        if (sendsms((string)myDataReader["mobile"], (string)myDataReader["sh"], (int)myDataReader["sqlind"]) == true)
                         {
                             ted++;
                         }
                     }
-                    web.Close();
+                    myDataReader.Close();
                 }
                 else
                 {
@@ -364,22 +364,22 @@ namespace smssends
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand("", con);
                 cmd.CommandText = cmdtext;
                 cmd.Parameters.AddWithValue("@sqlind", sqlindvalue);
-                SqlDataReader web = cmd.ExecuteReader();
-                if (web.HasRows)
+                SqlDataReader myDataReader = cmd.ExecuteReader();
+                if (myDataReader.HasRows)
                 {
-                    while (web.Read())
+                    while (myDataReader.Read())
                     {
                         using (StreamWriter file = new StreamWriter(logfile, true))
                         {
-                            writelog(file, "Sending to " + (string)web["mobile"]);
+                            writelog(file, "Sending to " + (string)myDataReader["mobile"]);
                         }
                         var values = new Dictionary<string, string>
                         {
                             { "userName", $"{smsuser}" },
                             { "password", $"{smspass}" },
                             { "fromNumber", $"{smsdomain}" },
-                            { "toNumbers", $"{(string)web["mobile"]}" },
-                            { "messageContent", $"{(string)web["sh"]}" },
+                            { "toNumbers", $"{(string)myDataReader["mobile"]}" },
+                            { "messageContent", $"{(string)myDataReader["sh"]}" },
                             { "isFlash", "False" }
                         };
                         var content = new FormUrlEncodedContent(values);
@@ -399,18 +399,18 @@ namespace smssends
                         {
                             using (StreamWriter file = new StreamWriter(logfile, true))
                             {
-                                writelog(file, "Sent to " + (string)web["mobile"]);
+                                writelog(file, "Sent to " + (string)myDataReader["mobile"]);
                             }
                             long batchid;
                             // If BatchSmsId doesn't parse, batchid stays 0 and 0 is stored as
                             // peygiri.
                             long.TryParse(Convert.ToString(json["BatchSmsId"]), out batchid);
-                            string ss1 = "update sms set peygiri=" + batchid.ToString() + ",tarikh3='" + getshamsidate(0, 0, 0).Substring(0, 10) + "' where sqlind=" + ((int)web["sqlind"]).ToString();
-                            dodataaction(ss1);
+                            string updatecmd = "update sms set peygiri=" + batchid.ToString() + ",tarikh3='" + getshamsidate(0, 0, 0).Substring(0, 10) + "' where sqlind=" + ((int)myDataReader["sqlind"]).ToString();
+                            dodataaction(updatecmd);
                             ted++;
                         }
                     }
-                    web.Close();
+                    myDataReader.Close();
                 }
                 else
                 {
