@@ -21,7 +21,6 @@ namespace smssends
             InitializeComponent();
             string pName = System.IO.Path.GetFileName(System.Diagnostics.Process.GetCurrentProcess().MainModule.ModuleName);
             pName = pName.Substring(0, pName.IndexOf("."));
-            string fullstartprogram = System.IO.Path.GetDirectoryName(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName);
             System.Diagnostics.Process[] procs;
             procs = System.Diagnostics.Process.GetProcessesByName(pName);
             // GetProcessesByName includes this process, so two or more means another copy is
@@ -375,11 +374,11 @@ namespace smssends
                         }
                         var values = new Dictionary<string, string>
                         {
-                            { "userName", $"{smsuser}" },
-                            { "password", $"{smspass}" },
-                            { "fromNumber", $"{smsdomain}" },
-                            { "toNumbers", $"{(string)myDataReader["mobile"]}" },
-                            { "messageContent", $"{(string)myDataReader["sh"]}" },
+                            { "userName", smsuser },
+                            { "password", smspass },
+                            { "fromNumber", smsdomain },
+                            { "toNumbers", (string)myDataReader["mobile"] },
+                            { "messageContent", (string)myDataReader["sh"] },
                             { "isFlash", "False" }
                         };
                         var content = new FormUrlEncodedContent(values);
@@ -556,7 +555,7 @@ namespace smssends
         public static string getshamsidate(int dr, int dy, int mh)
         {
             System.Globalization.PersianCalendar pc = new System.Globalization.PersianCalendar();
-            string tmp = "", year, day, month;
+            string year, day, month;
             year = pc.GetYear(System.DateTime.Now).ToString();
             month = pc.GetMonth(System.DateTime.Now).ToString();
             day = pc.GetDayOfMonth(System.DateTime.Now).ToString();
@@ -618,11 +617,9 @@ namespace smssends
             }
             if (dy == -1)
             {
-                tmp = year + "/" + month + "/" + day + " " + System.DateTime.Now.ToString("HH:mm");
-                return tmp;
+                return year + "/" + month + "/" + day + " " + System.DateTime.Now.ToString("HH:mm");
             }
-            tmp = year + "/" + month + "/" + day + " " + "00:00"; ;
-            return tmp;
+            return year + "/" + month + "/" + day + " " + "00:00";
         }
         /// <summary>
         /// tm must be Persian "yyyy/MM/dd HH:mm" with fields at offsets 0, 5, 8, 11 and 14. Returns
@@ -639,7 +636,7 @@ namespace smssends
                     writelog(file, "tm " + tm);
                 }
                 System.Globalization.PersianCalendar pc = new System.Globalization.PersianCalendar();
-                DateTime ft = pc.ToDateTime(int.Parse(tm.ToString().Substring(0, 4)), int.Parse(tm.ToString().Substring(5, 2)), int.Parse(tm.ToString().Substring(8, 2)), int.Parse(tm.ToString().Substring(11, 2)), int.Parse(tm.ToString().Substring(14, 2)), 0, 0);
+                DateTime ft = pc.ToDateTime(int.Parse(tm.Substring(0, 4)), int.Parse(tm.Substring(5, 2)), int.Parse(tm.Substring(8, 2)), int.Parse(tm.Substring(11, 2)), int.Parse(tm.Substring(14, 2)), 0, 0);
                 using (StreamWriter file = new StreamWriter(logfile, true))
                 {
                     writelog(file, "fr " + ft.ToString());
@@ -682,7 +679,6 @@ namespace smssends
         public string getvalue(string tb, string fname, string filter, string type)
         {
             String str1 = "";
-            String str11 = "";
             filter = filterwithN(filter);
             // Every occurrence of the table name is removed from the filter text, including inside
             // other names or literals.
@@ -716,7 +712,6 @@ namespace smssends
                 {
                     fname = fname.Substring(fname.IndexOf(" as ") + 4);
                 }
-                str11 = myCommand.CommandText;
                 System.Data.SqlClient.SqlDataReader myDataReader = myCommand.ExecuteReader();
                 if (myDataReader.HasRows)
                 {
